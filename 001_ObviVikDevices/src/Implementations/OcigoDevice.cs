@@ -26,7 +26,7 @@ namespace ObviVik.Devices.Implementations
         private bool _started;
         public override bool WithApiCalibration => false;
         public override string Brand => "OCIGO";
-        private int BatteryPercentage { get; set; } = 0;
+        private int BatteryPercentage { get => BatteryLevel; set => BatteryLevel = value; }
         
         public OcigoDevice(IDevice device) : base(device)
         {
@@ -171,14 +171,14 @@ namespace ObviVik.Devices.Implementations
                 return frameResult;
             }
                 
-            // Steps 2 and 3 map to 33 and 66; every step 4 or above except 6 maps to 100. Step 6
-            // and 0 map to 0.
+            // Steps 2 and 3 map to 33 and 66; every step 4 or above maps to 100. Step 0 maps to 0.
             frameResult.BatteryPercentage = batteryCC switch
             {
                 0x2 => 33,
                 0x3 => 66,
                 0x4 => 100,
                 0x5 => 100,
+                0x6 => 100,
                 0x7 => 100,
                 _ => 0
             };
