@@ -1,0 +1,33 @@
+// Stand-in for Xamarin.iOS's Foundation: the members that 003_ObviVikDevicesiOS calls.
+using System;
+
+namespace Foundation
+{
+	public class NSData
+	{
+		private readonly byte[] _bytes;
+
+		private NSData(byte[] bytes)
+		{
+			_bytes = bytes;
+		}
+
+		public static NSData FromArray(byte[] bytes) => new NSData((byte[])bytes.Clone());
+
+		public byte[] ToArray() => (byte[])_bytes.Clone();
+	}
+
+	public class NSNumber
+	{
+		public int Int32Value { get; }
+
+		public NSNumber(int value)
+		{
+			Int32Value = value;
+		}
+	}
+
+	public class NSErrorEventArgs : EventArgs
+	{
+	}
+}
