@@ -1,8 +1,8 @@
 using System.Threading.Tasks;
 using Android.Bluetooth;
 using Android.Bluetooth.LE;
-using Java.Util;
 using ObviVik.Devices.Droid;
+using ObviVik.Devices.Example;
 using Xunit;
 using static ObviVik.Devices.Tests.Ocigo;
 
@@ -10,26 +10,15 @@ namespace ObviVik.Devices.Tests
 {
     public class AndroidScannerTests
     {
-        static UUID Id(string shortId) => UUID.FromString($"0000{shortId}-0000-1000-8000-00805F9B34FB");
-
         /// <summary>
-        /// Puts a keyboard and then an Ocigo in range of an adapter in the given state; the Ocigo
-        /// answers 0x1A 0x2B on 2A23 and the frames, in order, on FFF2.
+        /// Puts a keyboard and then the simulated Ocigo, with serial bytes 0x1A 0x2B, in range of
+        /// an adapter in the given state.
         /// </summary>
         static void PutOcigoInRange(State state, params byte[][] frames)
         {
-            var serialNumber = new BluetoothGattCharacteristic(Id("2A23"), GattProperty.Read);
-            serialNumber.QueueReplies(new byte[] { 0x1A, 0x2B });
-            var data = new BluetoothGattCharacteristic(Id("FFF2"), GattProperty.Read);
-            data.QueueReplies(frames);
-            var ocigo = new BluetoothDevice("OCIGO", "00:11:22:33:44:66",
-                new BluetoothGattService(Id("180A"), serialNumber),
-                new BluetoothGattService(Id("FFF0"), new BluetoothGattCharacteristic(Id("FFF1"), GattProperty.Write), data));
-
+            SimulatedOcigo.PutInRangeOfAndroid(new byte[] { 0x1A, 0x2B }, frames);
             SimulatedWorld.State = state;
-            SimulatedWorld.InRange.Clear();
-            SimulatedWorld.InRange.Add(new ScanResult(new BluetoothDevice("Keyboard", "00:11:22:33:44:55"), -40));
-            SimulatedWorld.InRange.Add(new ScanResult(ocigo, -50));
+            SimulatedWorld.InRange.Insert(0, new ScanResult(new BluetoothDevice("Keyboard", "00:11:22:33:44:55"), -40));
         }
 
         [Fact]
@@ -49,7 +38,7 @@ namespace ObviVik.Devices.Tests
             Assert.Equal(66, device.BatteryLevel);
 
             await device.StartBreathalyzerProcess();
-            await Until(device, () => device.State == States.Result);
+            await Until(device, () => device.Measure.HasValue);
             Assert.Equal(0.5f, device.Measure);
 
             await device.Disconnect();

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using CoreBluetooth;
+using ObviVik.Devices.Example;
 using ObviVik.Devices.iOS;
 using Xunit;
 using static ObviVik.Devices.Tests.Ocigo;
@@ -10,23 +11,13 @@ namespace ObviVik.Devices.Tests
     public class IosScannerTests
     {
         /// <summary>
-        /// Puts a keyboard and then an Ocigo in range of a powered-on central; the Ocigo answers
-        /// the serial bytes on 2A23 and the frames, in order, on FFF2.
+        /// Puts a keyboard and then the simulated Ocigo in range of a powered-on central.
         /// </summary>
         static CBPeripheral PutOcigoInRange(byte[] serial, params byte[][] frames)
         {
-            var serialNumber = new CBCharacteristic(CBUUID.FromString("2A23"), CBCharacteristicProperties.Read);
-            serialNumber.QueueReplies(serial);
-            var data = new CBCharacteristic(CBUUID.FromString("FFF2"), CBCharacteristicProperties.Read);
-            data.QueueReplies(frames);
-            var ocigo = new CBPeripheral("Ocigo 7", -50,
-                new CBService(CBUUID.FromString("180A"), serialNumber),
-                new CBService(CBUUID.FromString("FFF0"), new CBCharacteristic(CBUUID.FromString("FFF1"), CBCharacteristicProperties.Write), data));
-
+            var ocigo = SimulatedOcigo.PutInRangeOfIos(serial, frames);
             SimulatedWorld.State = CBCentralManagerState.PoweredOn;
-            SimulatedWorld.Peripherals.Clear();
-            SimulatedWorld.Peripherals.Add(new CBPeripheral("Keyboard", -40));
-            SimulatedWorld.Peripherals.Add(ocigo);
+            SimulatedWorld.Peripherals.Insert(0, new CBPeripheral("Keyboard", -40));
             return ocigo;
         }
 
@@ -117,7 +108,7 @@ namespace ObviVik.Devices.Tests
             };
 
             await device.StartBreathalyzerProcess();
-            await Until(device, () => device.State == States.Result);
+            await Until(device, () => device.Measure.HasValue);
             await device.Disconnect();
 
             Assert.Equal(new[] { States.WaitingMouthPiece, States.Blowing, States.Result }, states);
