@@ -8,11 +8,12 @@ namespace ObviVik.Devices.Example
     /// <summary>
     /// Puts one simulated Ocigo, and nothing else, in range of a platform's stand-in: service 180A
     /// with 2A23 answering the serial bytes, and service FFF0 with FFF1 writable (the poll request)
-    /// and FFF2 answering the frames in order, the last one repeating.
+    /// and FFF2 answering the frames in order, the last one repeating. On iOS, FFF1 may take writes
+    /// without response instead.
     /// </summary>
     public static class SimulatedOcigo
     {
-        public static CBPeripheral PutInRangeOfIos(byte[] serial, byte[][] frames)
+        public static CBPeripheral PutInRangeOfIos(byte[] serial, byte[][] frames, CBCharacteristicProperties request = CBCharacteristicProperties.Write)
         {
             var serialNumber = new CBCharacteristic(CBUUID.FromString("2A23"), CBCharacteristicProperties.Read);
             serialNumber.QueueReplies(serial);
@@ -20,7 +21,7 @@ namespace ObviVik.Devices.Example
             data.QueueReplies(frames);
             var ocigo = new CBPeripheral("Ocigo 7", -50,
                 new CBService(CBUUID.FromString("180A"), serialNumber),
-                new CBService(CBUUID.FromString("FFF0"), new CBCharacteristic(CBUUID.FromString("FFF1"), CBCharacteristicProperties.Write), data));
+                new CBService(CBUUID.FromString("FFF0"), new CBCharacteristic(CBUUID.FromString("FFF1"), request), data));
 
             CoreBluetooth.SimulatedWorld.Peripherals.Clear();
             CoreBluetooth.SimulatedWorld.Peripherals.Add(ocigo);

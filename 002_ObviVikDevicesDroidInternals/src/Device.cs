@@ -62,18 +62,24 @@ namespace ObviVik.Devices.Droid.Internals
 
 			void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
 			{
-				// Only a change to Connected completes the task; a Disconnected report leaves it
-				// pending and the handler stays subscribed.
-				if (e.PropertyName == nameof(ConnectionState) && ConnectionState == DeviceConnectionState.Connected)
+				// Connected completes the task with true, and Disconnected, a failed attempt or a
+				// dropped link, with false; the states between leave it pending.
+				if (e.PropertyName == nameof(ConnectionState) && (ConnectionState == DeviceConnectionState.Connected || ConnectionState == DeviceConnectionState.Disconnected))
 				{
 					// Unsubscribing before completing keeps later state changes from touching an
 					// already finished task.
 					PropertyChanged -= OnPropertyChanged;
-					tcs.TrySetResult(true);
+					tcs.TrySetResult(ConnectionState == DeviceConnectionState.Connected);
 				}
 			}
 
 			PropertyChanged += OnPropertyChanged;
+			// A link already open completes the task at once; otherwise the state turns Connecting,
+			// so that a failed attempt, reported as Disconnected, is a change.
+			if (ConnectionState == DeviceConnectionState.Connected)
+				OnPropertyChanged(this, new PropertyChangedEventArgs(nameof(ConnectionState)));
+			else
+				ConnectionState = DeviceConnectionState.Connecting;
 
 			_gatt.Connect();
 			return tcs.Task;
@@ -90,8 +96,8 @@ namespace ObviVik.Devices.Droid.Internals
 		public Task<List<IDeviceService>> GetServices()
 		{
 			// Discovery results are cached, so services are only discovered once per Device unless
-			// Services is replaced.
-			if (Services != null)
+			// Services is replaced; the empty list of a failed discovery is not kept.
+			if (Services?.Count > 0)
 				return Task.FromResult(Services.Cast<IDeviceService>().ToList());
 
 			var tcs = new TaskCompletionSource<List<IDeviceService>>();
@@ -125,7 +131,7 @@ namespace ObviVik.Devices.Droid.Internals
 				   _ => DeviceConnectionState.Disconnected
 			   };
 
-		void OnServiceDiscovered()
+		void OnServiceDiscovered(GattStatus status)
 		{
 			var services = _gatt.Services;
 
@@ -134,24 +140,28 @@ namespace ObviVik.Devices.Droid.Internals
 			if (services == null)
 				return;
 
-			Services = services.Select(service => new DeviceService(_gatt, service)).ToList();
+			// A failed discovery hands the waiting GetServices an empty list, so the next call
+			// discovers again.
+			Services = status == GattStatus.Success
+				? services.Select(service => new DeviceService(_gatt, service)).ToList()
+				: new List<DeviceService>();
 		}
 
 		/// <summary>
 		/// The fromNotification flag is not used; reads and notifications both complete a pending
 		/// read and raise ValueChanged.
 		/// </summary>
-		void OnCharacteristicRead(BluetoothGattCharacteristic characteristic, bool fromNotification = false)
-			=> GetCharacteristic(characteristic)?.OnValueRead(characteristic.GetValue());
+		void OnCharacteristicRead(BluetoothGattCharacteristic characteristic, bool fromNotification = false, GattStatus status = GattStatus.Success)
+			=> GetCharacteristic(characteristic)?.OnValueRead(characteristic.GetValue(), status);
 
-		void OnCharacteristicWrite(BluetoothGattCharacteristic characteristic)
-			=> GetCharacteristic(characteristic)?.OnValueWrote();
+		void OnCharacteristicWrite(BluetoothGattCharacteristic characteristic, GattStatus status)
+			=> GetCharacteristic(characteristic)?.OnValueWrote(status);
 
-		void OnDescriptorRead(BluetoothGattDescriptor descriptor)
-			=> GetDescriptor(descriptor)?.OnValueRead(descriptor.GetValue());
+		void OnDescriptorRead(BluetoothGattDescriptor descriptor, GattStatus status)
+			=> GetDescriptor(descriptor)?.OnValueRead(descriptor.GetValue(), status);
 
-		void OnDescriptorWrite(BluetoothGattDescriptor descriptor)
-			=> GetDescriptor(descriptor)?.OnValueWrote();
+		void OnDescriptorWrite(BluetoothGattDescriptor descriptor, GattStatus status)
+			=> GetDescriptor(descriptor)?.OnValueWrote(status);
 
 		/// <summary>
 		/// Matches by short id, not by object identity, because the stack hands back its own
@@ -195,8 +205,7 @@ namespace ObviVik.Devices.Droid.Internals
 
 			public override void OnConnectionStateChange(BluetoothGatt gatt, GattStatus status, ProfileState newState)
 			{
-				// The GATT status is ignored, so failed operations are forwarded exactly like
-				// successful ones.
+				// The GATT status is not needed here: a failed attempt is reported as Disconnected.
 				base.OnConnectionStateChange(gatt, status, newState);
 				_device.OnConnectionStateChanged(newState);
 			}
@@ -204,19 +213,19 @@ namespace ObviVik.Devices.Droid.Internals
 			public override void OnServicesDiscovered(BluetoothGatt gatt, GattStatus status)
 			{
 				base.OnServicesDiscovered(gatt, status);
-				_device.OnServiceDiscovered();
+				_device.OnServiceDiscovered(status);
 			}
 
 			public override void OnCharacteristicRead(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status)
 			{
 				base.OnCharacteristicRead(gatt, characteristic, status);
-				_device.OnCharacteristicRead(characteristic);
+				_device.OnCharacteristicRead(characteristic, status: status);
 			}
 
 			public override void OnCharacteristicWrite(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status)
 			{
 				base.OnCharacteristicWrite(gatt, characteristic, status);
-				_device.OnCharacteristicWrite(characteristic);
+				_device.OnCharacteristicWrite(characteristic, status);
 			}
 
 			public override void OnCharacteristicChanged(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic)
@@ -228,13 +237,13 @@ namespace ObviVik.Devices.Droid.Internals
 			public override void OnDescriptorRead(BluetoothGatt gatt, BluetoothGattDescriptor descriptor, GattStatus status)
 			{
 				base.OnDescriptorRead(gatt, descriptor, status);
-				_device.OnDescriptorRead(descriptor);
+				_device.OnDescriptorRead(descriptor, status);
 			}
 
 			public override void OnDescriptorWrite(BluetoothGatt gatt, BluetoothGattDescriptor descriptor, GattStatus status)
 			{
 				base.OnDescriptorWrite(gatt, descriptor, status);
-				_device.OnDescriptorWrite(descriptor);
+				_device.OnDescriptorWrite(descriptor, status);
 			}
 		}
 	}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Android.Bluetooth;
 using ObviVik.Devices.Internals;
@@ -46,12 +47,16 @@ namespace ObviVik.Devices.Droid.Internals
 		public Task<byte[]> Read()
 		{
 			// A read already in flight returns the same task rather than issuing a second request.
-			if (_readValueTcs != null)
-				return _readValueTcs.Task;
+			var pending = _readValueTcs;
+			if (pending != null)
+				return pending.Task;
 
-			_readValueTcs = new TaskCompletionSource<byte[]>();
-			_gatt.ReadCharacteristic(_characteristic);
-			return _readValueTcs.Task;
+			var tcs = _readValueTcs = new TaskCompletionSource<byte[]>();
+			// The stack refuses a read while another GATT operation is in flight: the task then
+			// fails, and the next Read asks again.
+			if (!_gatt.ReadCharacteristic(_characteristic))
+				OnValueRead(null, GattStatus.Failure);
+			return tcs.Task;
 		}
 
 		public Task Write(byte[] data)
@@ -61,7 +66,9 @@ namespace ObviVik.Devices.Droid.Internals
 			// Each write replaces the pending task, so an earlier write's task is never completed
 			// if a newer one is started first.
 			_writeValueTcs = new TaskCompletionSource<bool>();
-			_gatt.WriteCharacteristic(_characteristic);
+			// The stack refuses a write while another GATT operation is pending: the task then fails.
+			if (!_gatt.WriteCharacteristic(_characteristic))
+				OnValueWrote(GattStatus.Failure);
 			return _writeValueTcs.Task;
 		}
 
@@ -95,17 +102,18 @@ namespace ObviVik.Devices.Droid.Internals
 			}
 		}
 
-		internal void OnValueRead(byte[] value)
+		internal void OnValueRead(byte[] value, GattStatus status)
 		{
-			_readValueTcs?.TrySetResult(value);
-			// Cleared after completion so the next Read issues a fresh request.
-			_readValueTcs = null;
-			ValueChanged?.Invoke(this, new CharacteristicValueChangedArgs(this, value));
+			// Cleared, in one step, before completion so the next Read issues a fresh request.
+			Interlocked.Exchange(ref _readValueTcs, null).Complete(value, status);
+			// A failed read changes no value.
+			if (status == GattStatus.Success)
+				ValueChanged?.Invoke(this, new CharacteristicValueChangedArgs(this, value));
 		}
 
-		internal void OnValueWrote()
+		internal void OnValueWrote(GattStatus status)
 		{
-			_writeValueTcs?.TrySetResult(true);
+			_writeValueTcs.Complete(true, status);
 		}
 	}
 }

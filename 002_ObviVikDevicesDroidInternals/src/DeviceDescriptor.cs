@@ -1,3 +1,4 @@
+using System.Threading;
 using System.Threading.Tasks;
 using Android.Bluetooth;
 
@@ -34,12 +35,16 @@ namespace ObviVik.Devices.Droid.Internals
 
 		public Task<byte[]> Read()
 		{
-			if (_readValueTcs != null)
-				return _readValueTcs.Task;
+			var pending = _readValueTcs;
+			if (pending != null)
+				return pending.Task;
 
-			_readValueTcs = new TaskCompletionSource<byte[]>();
-			_gatt.ReadDescriptor(_descriptor);
-			return _readValueTcs.Task;
+			var tcs = _readValueTcs = new TaskCompletionSource<byte[]>();
+			// The stack refuses a read while it is busy: the task then fails, and the next Read asks
+			// again.
+			if (!_gatt.ReadDescriptor(_descriptor))
+				OnValueRead(null, GattStatus.Failure);
+			return tcs.Task;
 		}
 
 		public Task Write(byte[] data)
@@ -49,19 +54,20 @@ namespace ObviVik.Devices.Droid.Internals
 			// Replaces any pending write task; only the latest one is completed by the next write
 			// callback.
 			_writeValueTcs = new TaskCompletionSource<bool>();
-			_gatt.WriteDescriptor(_descriptor);
+			// The stack refuses a write while it is busy: the task then fails.
+			if (!_gatt.WriteDescriptor(_descriptor))
+				OnValueWrote(GattStatus.Failure);
 			return _writeValueTcs.Task;
 		}
 
-		internal void OnValueRead(byte[] value)
+		internal void OnValueRead(byte[] value, GattStatus status)
 		{
-			_readValueTcs?.TrySetResult(value);
-			_readValueTcs = null;
+			Interlocked.Exchange(ref _readValueTcs, null).Complete(value, status);
 		}
 
-		internal void OnValueWrote()
+		internal void OnValueWrote(GattStatus status)
 		{
-			_writeValueTcs?.TrySetResult(true);
+			_writeValueTcs.Complete(true, status);
 		}
 	}
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Threading.Tasks;
+using Android.Bluetooth;
 
 namespace ObviVik.Devices.Droid.Internals
 {
@@ -19,6 +21,18 @@ namespace ObviVik.Devices.Droid.Internals
 				id = id.Substring(4, 4);
 
 			return id;
+		}
+
+		/// <summary>
+		/// Completes an operation's pending task with its value, or fails it when the stack refuses
+		/// the operation or reports a failed status.
+		/// </summary>
+		internal static void Complete<T>(this TaskCompletionSource<T> tcs, T value, GattStatus status)
+		{
+			if (status == GattStatus.Success)
+				tcs?.TrySetResult(value);
+			else
+				tcs?.TrySetException(new InvalidOperationException($"The GATT operation failed: {status}"));
 		}
     }
 }

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Android.Bluetooth.LE;
 using Android.Content;
@@ -47,7 +48,8 @@ namespace Android.Bluetooth
 
 	public enum GattStatus
 	{
-		Success
+		Success = 0,
+		Failure = 257
 	}
 
 	public enum ProfileState
@@ -100,11 +102,12 @@ namespace Android.Bluetooth
 		}
 
 		public BluetoothGatt ConnectGatt(Context context, bool autoConnect, BluetoothGattCallback callback)
-			=> new BluetoothGatt(callback, _services);
+			=> new BluetoothGatt(this, callback, _services);
 	}
 
 	public class BluetoothGatt
 	{
+		private readonly BluetoothDevice _device;
 		private readonly BluetoothGattCallback _callback;
 		private readonly IList<BluetoothGattService> _services;
 
@@ -113,14 +116,23 @@ namespace Android.Bluetooth
 		/// </summary>
 		public IList<BluetoothGattService> Services { get; private set; } = new List<BluetoothGattService>();
 
-		internal BluetoothGatt(BluetoothGattCallback callback, IList<BluetoothGattService> services)
+		internal BluetoothGatt(BluetoothDevice device, BluetoothGattCallback callback, IList<BluetoothGattService> services)
 		{
+			_device = device;
 			_callback = callback;
 			_services = services;
 		}
 
-		public bool Connect()
-			=> CallbackThread.Post(() => _callback.OnConnectionStateChange(this, GattStatus.Success, ProfileState.Connected));
+		/// <summary>
+		/// Connects to a device in range; an attempt on one out of range fails.
+		/// </summary>
+		public bool Connect() => CallbackThread.Post(() =>
+		{
+			if (SimulatedWorld.InRange.Any(result => result.Device == _device))
+				_callback.OnConnectionStateChange(this, GattStatus.Success, ProfileState.Connected);
+			else
+				_callback.OnConnectionStateChange(this, GattStatus.Failure, ProfileState.Disconnected);
+		});
 
 		public void Disconnect()
 			=> CallbackThread.Post(() => _callback.OnConnectionStateChange(this, GattStatus.Success, ProfileState.Disconnected));

@@ -73,9 +73,7 @@ namespace CoreBluetooth
 		public event EventHandler<CBDiscoveredPeripheralEventArgs> DiscoveredPeripheral;
 		public event EventHandler<CBPeripheralEventArgs> ConnectedPeripheral;
 		public event EventHandler<CBPeripheralErrorEventArgs> DisconnectedPeripheral;
-#pragma warning disable CS0067 // no simulated connection fails
 		public event EventHandler<CBPeripheralErrorEventArgs> FailedToConnectPeripheral;
-#pragma warning restore CS0067
 
 		public CBCentralManager(DispatchQueue queue)
 		{
@@ -105,11 +103,28 @@ namespace CoreBluetooth
 
 		public void StopScan() => _scanning = false;
 
-		public void ConnectPeripheral(CBPeripheral peripheral) => _queue.DispatchAsync(() =>
+		/// <summary>
+		/// The peripheral turns Connecting at once, unless it is connected; then it connects if it
+		/// is in range, and else the attempt fails.
+		/// </summary>
+		public void ConnectPeripheral(CBPeripheral peripheral)
 		{
-			peripheral.State = CBPeripheralState.Connected;
-			ConnectedPeripheral?.Invoke(this, new CBPeripheralEventArgs(peripheral));
-		});
+			if (peripheral.State != CBPeripheralState.Connected)
+				peripheral.State = CBPeripheralState.Connecting;
+			_queue.DispatchAsync(() =>
+			{
+				if (SimulatedWorld.Peripherals.Contains(peripheral))
+				{
+					peripheral.State = CBPeripheralState.Connected;
+					ConnectedPeripheral?.Invoke(this, new CBPeripheralEventArgs(peripheral));
+				}
+				else
+				{
+					peripheral.State = CBPeripheralState.Disconnected;
+					FailedToConnectPeripheral?.Invoke(this, new CBPeripheralErrorEventArgs(peripheral));
+				}
+			});
+		}
 
 		public void CancelPeripheralConnection(CBPeripheral peripheral) => _queue.DispatchAsync(() =>
 		{
@@ -283,6 +298,10 @@ namespace CoreBluetooth
 	public class CBCharacteristicEventArgs : EventArgs
 	{
 		public CBCharacteristic Characteristic { get; }
+		/// <summary>
+		/// Always null: the simulated peripherals report no errors.
+		/// </summary>
+		public NSError Error { get; }
 
 		public CBCharacteristicEventArgs(CBCharacteristic characteristic)
 		{

@@ -27,6 +27,13 @@ namespace Foundation
 		}
 	}
 
+	/// <summary>
+	/// The simulated peripherals report no errors, so none is ever made.
+	/// </summary>
+	public class NSError
+	{
+	}
+
 	public class NSErrorEventArgs : EventArgs
 	{
 	}

@@ -33,6 +33,7 @@ namespace ObviVik.Devices.Tests
 
             await device.Connect();
             Assert.True(device.IsConnected);
+            Assert.True(await device.Connect().WaitAsync(Timeout));
             Assert.Equal("1A2B", await device.GetSerialNumber());
             Assert.True(await device.CheckBatteryLevel());
             Assert.Equal(66, device.BatteryLevel);
@@ -43,6 +44,8 @@ namespace ObviVik.Devices.Tests
 
             await device.Disconnect();
             Assert.False(device.IsConnected);
+            SimulatedWorld.InRange.Clear();
+            Assert.False(await device.Connect().WaitAsync(Timeout));
         }
 
         [Fact]

@@ -58,9 +58,12 @@ namespace ObviVik.Devices.Tests
         {
             var device = await ConnectedOcigo();
             Assert.True(device.IsConnected);
+            Assert.True(await device.Connect().WaitAsync(Timeout));
 
             await device.Disconnect();
             Assert.False(device.IsConnected);
+            SimulatedWorld.Peripherals.Clear();
+            Assert.False(await device.Connect().WaitAsync(Timeout));
         }
 
         [Fact]
@@ -78,7 +81,7 @@ namespace ObviVik.Devices.Tests
         [Fact]
         public async Task ChecksTheBatteryLevelStepByStep()
         {
-            var device = await ConnectedOcigo(Frame(0x00, 0x20), Frame(0x00, 0x30), Frame(0x00, 0x60), Frame(0x00, 0x00));
+            var device = await ConnectedOcigo(Frame(0x00, 0x20), Frame(0x00, 0x30), Frame(0x00, 0x60), new byte[] { 0x0A }, Frame(0x00, 0x10), Frame(0x00, 0x00));
 
             var levels = new List<int>();
             for (var i = 0; i < 3; i++)
@@ -88,6 +91,9 @@ namespace ObviVik.Devices.Tests
             }
 
             Assert.Equal(new[] { 33, 66, 100 }, levels);
+            Assert.False(await device.CheckBatteryLevel());
+            Assert.False(await device.CheckBatteryLevel());
+            Assert.True(device.IsBatteryTooLow);
             Assert.False(await device.CheckBatteryLevel());
             Assert.True(device.IsBatteryTooLow);
         }
@@ -116,16 +122,28 @@ namespace ObviVik.Devices.Tests
         }
 
         [Fact]
-        public async Task AnErrorFrameStopsThePolling()
+        public async Task PollsThroughARequestCharacteristicWrittenWithoutResponse()
         {
-            var device = await ConnectedOcigo(Frame(0x10, 0x40), Frame(0x00, MouthpieceIn | 0x43));
+            SimulatedOcigo.PutInRangeOfIos(new byte[] { 0x01 }, new[] { Frame(0x00, 0x30) }, CBCharacteristicProperties.WriteWithoutResponse);
+            var device = await new BreathalyzerScanner().StartAndGetDevice();
+            await device.Connect();
+
+            Assert.True(await device.CheckBatteryLevel().WaitAsync(Timeout));
+        }
+
+        [Theory]
+        [InlineData(0x10, 0x40, Errors.SensorError)]
+        [InlineData(0x00, 0x10, Errors.LowBattery)]
+        public async Task AnErrorFrameStopsThePolling(byte errors, byte status, Errors expected)
+        {
+            var device = await ConnectedOcigo(Frame(errors, status), Frame(0x00, MouthpieceIn | 0x43));
 
             await device.StartBreathalyzerProcess();
             await Until(device, () => device.State == States.Error);
             await Task.Delay(500);
 
             Assert.Equal(States.Error, device.State);
-            Assert.Equal(Errors.SensorError, device.Error);
+            Assert.Equal(expected, device.Error);
         }
 
         [Theory]

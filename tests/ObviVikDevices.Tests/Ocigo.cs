@@ -11,6 +11,7 @@ namespace ObviVik.Devices.Tests
     static class Ocigo
     {
         public const byte MouthpieceIn = 0x80;
+        public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
 
         /// <summary>
         /// An 11-byte status frame: byte 5 the error bits; byte 6 bit 7 mouthpiece in, bits 4-6 the
@@ -20,7 +21,8 @@ namespace ObviVik.Devices.Tests
             => new byte[] { 0x0A, 0x00, 0x00, 0xC2, 0xC1, errors, status, measureLow, measureHigh, 0x00, 0x00 };
 
         /// <summary>
-        /// Completes once the condition holds, checked on each property change; fails after 5 s.
+        /// Completes once the condition holds, checked on each property change; fails after the
+        /// timeout.
         /// </summary>
         public static async Task Until(INotifyPropertyChanged source, Func<bool> condition)
         {
@@ -35,7 +37,7 @@ namespace ObviVik.Devices.Tests
             try
             {
                 Check(source, null);
-                await reached.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                await reached.Task.WaitAsync(Timeout);
             }
             finally
             {

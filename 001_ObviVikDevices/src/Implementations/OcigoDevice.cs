@@ -55,7 +55,12 @@ namespace ObviVik.Devices.Implementations
         
         public override async Task<bool> CheckBatteryLevel()
         {            
-            ProcessFrame(await SendAndReceiveFrame());
+            var frame = await SendAndReceiveFrame();
+            // A rejected frame tells nothing of the battery, so the check does not pass.
+            if (frame == null)
+                return false;
+
+            ProcessFrame(frame);
             return !IsBatteryTooLow;
         }
 
@@ -166,6 +171,7 @@ namespace ObviVik.Devices.Implementations
             var batteryCC = (batteryLevel & 0x70) >> 4;
             if (batteryCC == 0x01)
             {
+                frameResult.State = States.Error;
                 frameResult.Error = Errors.LowBattery;
                 frameResult.BatteryPercentage = 0;
                 return frameResult;
@@ -225,7 +231,7 @@ namespace ObviVik.Devices.Implementations
 
         /// <summary>
         /// Applies a decoded frame to the public state. Any error sets State to Error and leaves
-        /// battery and measure unchanged.
+        /// battery and measure unchanged; a low-battery error marks the battery as too low.
         /// </summary>
         private void ProcessFrame(FrameResult frame)
         {
@@ -235,6 +241,8 @@ namespace ObviVik.Devices.Implementations
             if (frame.Error != Errors.None)
             {
                 State = States.Error;
+                if (frame.Error == Errors.LowBattery)
+                    IsBatteryTooLow = true;
                 return;
             }
             

@@ -102,19 +102,24 @@ namespace ObviVik.Devices.iOS.Internals
 				PropertyChanged += OnDevicePropertyChanged;
 				
 				_adapter.ConnectPeripheral(_peripheral);
+				// The peripheral turns Connecting at once, so that a failed attempt, reported as
+				// Disconnected, is a change; a link already open completes the task at once.
+				RefreshConnectionState();
+				if (ConnectionState == DeviceConnectionState.Connected)
+					OnDevicePropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("ConnectionState"));
 				
 				void OnDevicePropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 				{
 					if (e.PropertyName != "ConnectionState")
 						return;
 
-					// Intermediate states are ignored; the task completes only on Connected and
-					// never completes on failure or disconnect.
-					if (ConnectionState != DeviceConnectionState.Connected)
+					// Intermediate states are ignored; Connected completes the task with true, and
+					// Disconnected, a failed attempt or a dropped link, with false.
+					if (ConnectionState != DeviceConnectionState.Connected && ConnectionState != DeviceConnectionState.Disconnected)
 						return;
 					
 					PropertyChanged -= OnDevicePropertyChanged;
-					tcs.TrySetResult(true);
+					tcs.TrySetResult(ConnectionState == DeviceConnectionState.Connected);
 				}
 			}
 			catch (Exception)
@@ -142,8 +147,9 @@ namespace ObviVik.Devices.iOS.Internals
 
 		public Task<List<IDeviceService>> GetServices()
 		{
-			// Cached after first discovery; later calls never rediscover.
-			if (Services != null)
+			// Cached after first discovery; later calls never rediscover, unless it failed and left
+			// an empty list.
+			if (Services?.Count > 0)
 				return Task.FromResult(Services.Cast<IDeviceService>().ToList());
 
 			var tcs = new TaskCompletionSource<List<IDeviceService>>();
@@ -182,20 +188,17 @@ namespace ObviVik.Devices.iOS.Internals
 		
 		private void PeripheralOnDiscoveredService(object sender, Foundation.NSErrorEventArgs e)
 		{
-			// A null list leaves Services unset, so a pending GetServices never completes.
+			// A failed discovery yields a null list, which becomes empty so that a pending
+			// GetServices still completes.
 			var cbServices = _peripheral.Services;
-			if (cbServices == null)
-				return;
-
-			Services = cbServices.Select(service => new DeviceService(_peripheral, service)).ToList();
+			Services = cbServices?.Select(service => new DeviceService(_peripheral, service)).ToList() ?? new List<DeviceService>();
 		}
 
 		private void PeripheralOnDiscoveredCharacteristic(object sender, CBServiceEventArgs args)
 		{
 			var serviceId = args.Service?.UUID.AsBluetoothId();
-			// Services is assumed already populated; a characteristic event before service
-			// discovery would throw here.
-			var service = Services.FirstOrDefault(x => x.Id == serviceId);
+			// Services is null on a wrapper that shares the peripheral but never discovered it.
+			var service = Services?.FirstOrDefault(x => x.Id == serviceId);
 			
 			service?.CharacteristicsDiscovered();
 		}
@@ -210,13 +213,13 @@ namespace ObviVik.Devices.iOS.Internals
 		{
 			var characteristic = GetCharacteristic(args.Characteristic);
 			// A null value is passed on as an empty array.
-			characteristic?.OnValueRead(args.Characteristic.Value?.ToArray() ?? new byte[0]);
+			characteristic?.OnValueRead(args.Characteristic.Value?.ToArray() ?? new byte[0], args.Error);
 		}
 
 		private void PeripheralOnWroteCharacteristicValue(object sender, CBCharacteristicEventArgs args)
 		{
 			var characteristic = GetCharacteristic(args.Characteristic);
-			characteristic?.OnValueWrote();
+			characteristic?.OnValueWrote(args.Error);
 		}
 
 		private DeviceCharacteristic GetCharacteristic(CBCharacteristic characteristic)
@@ -224,7 +227,7 @@ namespace ObviVik.Devices.iOS.Internals
 			// Lookup matches on the short four-character id, so two services sharing those
 			// characters resolve to the first.
 			var serviceId = characteristic.Service?.UUID.AsBluetoothId();
-			var service = Services.FirstOrDefault(x => x.Id == serviceId);
+			var service = Services?.FirstOrDefault(x => x.Id == serviceId);
 			if (service == null)
 				return null;
 			

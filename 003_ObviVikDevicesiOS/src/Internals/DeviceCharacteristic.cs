@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using CoreBluetooth;
+using Foundation;
 using ObviVik.Devices.Internals;
 
 namespace ObviVik.Devices.iOS.Internals
@@ -49,14 +50,14 @@ namespace ObviVik.Devices.iOS.Internals
 	
 		public Task Write(byte[] data)
 		{
-			// Prefers acknowledged writes when supported; without-response writes may never get a
-			// completion callback.
+			// Prefers acknowledged writes when supported; without-response writes get no completion
+			// callback, so they are done once handed on.
 			var writeType = _characteristic.Properties.HasFlag(CBCharacteristicProperties.Write) ? CBCharacteristicWriteType.WithResponse : CBCharacteristicWriteType.WithoutResponse;
 	
 			// Replaces any earlier pending write, so its task is left incomplete.
 			_writeValueTcs = new TaskCompletionSource<bool>();
 			_device.WriteValue(Foundation.NSData.FromArray(data), _characteristic, writeType);
-			return _writeValueTcs.Task;
+			return writeType == CBCharacteristicWriteType.WithResponse ? _writeValueTcs.Task : Task.CompletedTask;
 		}
 
 		public Task SetupNotifications(bool state)
@@ -72,20 +73,21 @@ namespace ObviVik.Devices.iOS.Internals
 			throw new NotImplementedException();
 		}
 	
-		internal void OnValueRead(byte[] value)
+		internal void OnValueRead(byte[] value, NSError error)
 		{
-			_readValueTcs?.TrySetResult(value);
+			_readValueTcs.Complete(value, error);
 			// Cleared so the next Read issues a fresh request; notifications also complete a
 			// pending read.
 			_readValueTcs = null;
 			
-			// Raised for every value, whether read or notified.
-			ValueChanged?.Invoke(this, new CharacteristicValueChangedArgs(this, value));
+			// Raised for every value, whether read or notified; a failed read changes no value.
+			if (error == null)
+				ValueChanged?.Invoke(this, new CharacteristicValueChangedArgs(this, value));
 		}
 
-		internal void OnValueWrote()
+		internal void OnValueWrote(NSError error)
 		{
-			_writeValueTcs?.TrySetResult(true);
+			_writeValueTcs.Complete(true, error);
 		}
 	}
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Threading.Tasks;
 using CoreBluetooth;
+using Foundation;
 
 namespace ObviVik.Devices.iOS.Internals
 {
@@ -30,10 +32,25 @@ namespace ObviVik.Devices.iOS.Internals
 		public static string AsLongBluetoothId(this string part)
 		{
 			// A short id is left-padded, e.g. "180D" becomes
-			// "0000180D-0000-1000-8000-00805F9B34FB".
+			// "0000180D-0000-1000-8000-00805F9B34FB"; a full 128-bit id is returned as it is.
+			if (part.Length > 8)
+				return part;
+
 			var devicePart = part.PadLeft(8, '0');
 			var commonPart = "-0000-1000-8000-00805F9B34FB";
 			return devicePart + commonPart;
+		}
+
+		/// <summary>
+		/// Completes an operation's pending task with its value, or fails it when CoreBluetooth
+		/// reports an error.
+		/// </summary>
+		internal static void Complete<T>(this TaskCompletionSource<T> tcs, T value, NSError error)
+		{
+			if (error == null)
+				tcs?.TrySetResult(value);
+			else
+				tcs?.TrySetException(new InvalidOperationException($"The GATT operation failed: {error}"));
 		}
 	}
 }
