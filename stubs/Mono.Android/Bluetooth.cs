@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Android's Mono.Android: the Android.Bluetooth members that
-// 002_ObviVikDevicesDroidInternals calls. It plays the phone's Bluetooth stack and the devices that
+// ObviVikDevicesDroidInternals calls. It plays the phone's Bluetooth stack and the devices that
 // the caller puts in SimulatedWorld; every BluetoothGattCallback call comes after the call that
 // caused it has returned, in order.
 using System;

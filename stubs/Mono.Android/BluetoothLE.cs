@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Android's Mono.Android: the Android.Bluetooth.LE members that
-// 002_ObviVikDevicesDroidInternals calls. Scanning reports the devices in SimulatedWorld.
+// ObviVikDevicesDroidInternals calls. Scanning reports the devices in SimulatedWorld.
 using System.Linq;
 
 namespace Android.Bluetooth.LE

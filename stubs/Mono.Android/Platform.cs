@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Android's Mono.Android: the Android.App, Android.Content and Java.Util
-// members that 002_ObviVikDevicesDroidInternals calls.
+// members that ObviVikDevicesDroidInternals calls.
 using System;
 
 namespace Android.Content

@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.iOS's CoreBluetooth: the members that 003_ObviVikDevicesiOS calls. It plays
+// Stand-in for Xamarin.iOS's CoreBluetooth: the members that ObviVikDevicesiOS calls. It plays
 // the phone's Bluetooth stack and the peripherals that the caller puts in SimulatedWorld; every
 // event is raised on the central's queue after the call that caused it has returned.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.iOS's Foundation: the members that 003_ObviVikDevicesiOS calls.
+// Stand-in for Xamarin.iOS's Foundation: the members that ObviVikDevicesiOS calls.
 using System;
 
 namespace Foundation
