@@ -26,7 +26,6 @@ namespace ObviVik.Devices.Implementations
         private bool _started;
         public override bool WithApiCalibration => false;
         public override string Brand => "OCIGO";
-        private int BatteryPercentage { get => BatteryLevel; set => BatteryLevel = value; }
         
         public OcigoDevice(IDevice device) : base(device)
         {
@@ -35,12 +34,12 @@ namespace ObviVik.Devices.Implementations
         
         public override async Task<string> GetSerialNumber()
         {
-            var x = await (await Characteristic(DEVICE_INFORMATION_SERVICE_ID,
+            var serialNumberBytes = await (await Characteristic(DEVICE_INFORMATION_SERVICE_ID,
                     DEVICE_INFORMATION_SERVICE_SERIAL_NUMBER_CHARACTERISTIC_ID))
                 .Read();
             // Turns the raw bytes into uppercase hex with no separators, so bytes 0x1A 0x2B become
             // "1A2B".
-            SerialNumber = BitConverter.ToString(x)
+            SerialNumber = BitConverter.ToString(serialNumberBytes)
                 .ToUpperInvariant()
                 .Replace("-", "");
 
@@ -100,9 +99,9 @@ namespace ObviVik.Devices.Implementations
 
         private async Task<FrameResult> SendAndReceiveFrame()
         {
-            var (o, i) = await LoadCharacteristics();
-            await o.Write(FRAME_REQUEST);
-            var data = await i.Read();
+            var (request, response) = await LoadCharacteristics();
+            await request.Write(FRAME_REQUEST);
+            var data = await response.Read();
 
             // Only frames of 11 bytes with the expected header bytes at 0, 3 and 4 are accepted;
             // anything else yields null.
@@ -111,10 +110,10 @@ namespace ObviVik.Devices.Implementations
                 return null;
             }
             
-            var complementoDe2 = data[5];
-            var batteryLevel = data[6];
-            var temperatureLow = data[7];
-            var temperatureHigh = data[8];
+            var errorByte = data[5];
+            var statusByte = data[6];
+            var measureLow = data[7];
+            var measureHigh = data[8];
             
             var frameResult = new FrameResult()
             {
@@ -125,9 +124,9 @@ namespace ObviVik.Devices.Implementations
             };
             
             // Error control
-            var errorCode = (complementoDe2 & 0x38) >> 3;
+            var errorCode = (errorByte & 0x38) >> 3;
             // Bit 0 of byte 5 takes priority over the 3-bit error code in bits 3 to 5.
-            if ((complementoDe2 & 0x01) > 0)
+            if ((errorByte & 0x01) > 0)
             {
                 frameResult.State = States.Error;
                 frameResult.Error = Errors.CalculusError;
@@ -168,8 +167,8 @@ namespace ObviVik.Devices.Implementations
             }
 
             // Battery Level
-            var batteryCC = (batteryLevel & 0x70) >> 4;
-            if (batteryCC == 0x01)
+            var batteryStep = (statusByte & 0x70) >> 4;
+            if (batteryStep == 0x01)
             {
                 frameResult.State = States.Error;
                 frameResult.Error = Errors.LowBattery;
@@ -178,7 +177,7 @@ namespace ObviVik.Devices.Implementations
             }
                 
             // Steps 2 and 3 map to 33 and 66; every step 4 or above maps to 100. Step 0 maps to 0.
-            frameResult.BatteryPercentage = batteryCC switch
+            frameResult.BatteryPercentage = batteryStep switch
             {
                 0x2 => 33,
                 0x3 => 66,
@@ -190,7 +189,7 @@ namespace ObviVik.Devices.Implementations
             };
 
             // State switch
-            var stateCode = batteryLevel & 0x0F;
+            var stateCode = statusByte & 0x0F;
             frameResult.State = stateCode switch
             {
                 0x0 => States.Started,
@@ -206,7 +205,7 @@ namespace ObviVik.Devices.Implementations
             
             // When bit 7 of byte 6 is clear, the early states are reported as WaitingMouthPiece
             // and no measure is read.
-            if ((batteryLevel & 0x80) == 0)
+            if ((statusByte & 0x80) == 0)
             {
                 if (frameResult.State == States.Started ||
                     frameResult.State == States.PreHeating ||
@@ -222,8 +221,7 @@ namespace ObviVik.Devices.Implementations
             {
                 // Bytes 7 and 8 form a little-endian value scaled by 1000; for example, 0x00 0x01
                 // gives 256 / 1000 = 0.256.
-                var result = ((temperatureHigh << 8) | temperatureLow) / 1000f;
-                frameResult.Measure = result;
+                frameResult.Measure = ((measureHigh << 8) | measureLow) / 1000f;
             }
             
             return frameResult;
@@ -246,10 +244,10 @@ namespace ObviVik.Devices.Implementations
                 return;
             }
             
-            BatteryPercentage = frame.BatteryPercentage;
+            BatteryLevel = frame.BatteryPercentage;
             // Only steps 0 and 1 give a percentage under 10, since the other steps map to 33 or
             // more.
-            IsBatteryTooLow = BatteryPercentage < 10;
+            IsBatteryTooLow = BatteryLevel < 10;
 
             if (frame.State.HasValue)
             {
