@@ -35,15 +35,9 @@ namespace ObviVik.Devices.iOS.Internals
 	
 		private void RefreshBluetoothAdapterState()
 		{
-			var iOSState = _adapter.State;
-
 			// Every state other than PoweredOn, including Unknown, Unauthorized and Resetting,
 			// maps to Off.
-			State = iOSState == CBCentralManagerState.PoweredOff
-				? Off
-				: iOSState == CBCentralManagerState.PoweredOn
-					? On
-					: Off;
+			State = _adapter.State == CBCentralManagerState.PoweredOn ? On : Off;
 		}
 
 		private void AdapterOnUpdatedState(object sender, EventArgs args)

@@ -27,10 +27,10 @@ namespace ObviVik.Devices.iOS.Internals
 			get
 			{
 				// Keeps only the last space-separated token of the identifier text, upper-cased.
-				var name = _peripheral.Identifier.ToString().ToUpperInvariant();
-				if (name.Contains(" "))
-					name = name.Split(' ').Last();
-				return name;
+				var uuid = _peripheral.Identifier.ToString().ToUpperInvariant();
+				if (uuid.Contains(" "))
+					uuid = uuid.Split(' ').Last();
+				return uuid;
 			}
 		}
 		
@@ -156,7 +156,7 @@ namespace ObviVik.Devices.iOS.Internals
 			
 			// Handler attached before discovery is started so the Services change cannot be
 			// missed.
-			PropertyChanged += OnDevicePropertyChanged;;
+			PropertyChanged += OnDevicePropertyChanged;
 			
 			_peripheral.DiscoverServices();
 			
@@ -190,8 +190,7 @@ namespace ObviVik.Devices.iOS.Internals
 		{
 			// A failed discovery yields a null list, which becomes empty so that a pending
 			// GetServices still completes.
-			var cbServices = _peripheral.Services;
-			Services = cbServices?.Select(service => new DeviceService(_peripheral, service)).ToList() ?? new List<DeviceService>();
+			Services = _peripheral.Services?.Select(service => new DeviceService(_peripheral, service)).ToList() ?? new List<DeviceService>();
 		}
 
 		private void PeripheralOnDiscoveredCharacteristic(object sender, CBServiceEventArgs args)

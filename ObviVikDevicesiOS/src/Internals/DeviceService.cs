@@ -56,9 +56,8 @@ namespace ObviVik.Devices.iOS.Internals
 
 		internal void CharacteristicsDiscovered()
 		{
-			var cbCharacteristics = _service.Characteristics;
 			// A null list from CoreBluetooth becomes empty so waiting callers still complete.
-			Characteristics = cbCharacteristics?.Select(x => new DeviceCharacteristic(_device, x)).ToList() ?? new List<DeviceCharacteristic>();
+			Characteristics = _service.Characteristics?.Select(x => new DeviceCharacteristic(_device, x)).ToList() ?? new List<DeviceCharacteristic>();
 		}
 	}
 }
